@@ -189,6 +189,10 @@ namespace BluesWinFormLib
 
         public bool StartScan() {
             try {
+                if (advWatcher != null) {
+                    raiseError(BleErrors.ALREAY_SCANNING, "scan in progress but StartScan called");
+                    return false;
+                }
                 // A timeout of 0 means the scan runs until StopScan or until a matching device is
                 // found; any other value is in seconds, so 10 gives a 10000 ms timer.
                 if( _advertiseWatchTimeout != 0) {
@@ -214,12 +218,6 @@ namespace BluesWinFormLib
                     _advertiseWatchTimer.Start();
                 }
 
-                // This check comes after the timer is created, so a repeated call while scanning
-                // replaces the timer field even though it returns false.
-                if (advWatcher != null) {
-                    raiseError(BleErrors.ALREAY_SCANNING, "scan in progress but StartScan called");
-                    return false;
-                }
                 advWatcher = new BluetoothLEAdvertisementWatcher();
                 // The value is in milliseconds, so the default of 2000 samples signal strength
                 // every 2 seconds.
@@ -521,11 +519,10 @@ namespace BluesWinFormLib
                         (writeCharacteristic != null) || (indicateCharacteristic != null)) {
                         EventArgs e = new EventArgs();
                         EventHandler<EventArgs> handler = Connected;
-                        // _connected becomes true only when a Connected handler is attached; with
-                        // no subscriber, a later Connect will configure again instead of reporting
-                        // ALREDY_OPEN.
+                        // _connected is set before Connected is raised, with or without a
+                        // subscriber, so a later Connect reports ALREDY_OPEN.
+                        _connected = true;
                         if (handler != null) {
-                            _connected = true;
                             handler(this, e);
                         }
                     } else {
@@ -544,8 +541,7 @@ namespace BluesWinFormLib
         /// </summary>
         public void Disconnect() {
             try {
-                if (advWatcher != null)
-                    advWatcher.Stop();
+                StopScan();
                 if (Service != null)
                     Service.Dispose();
             } catch (Exception e) {

@@ -101,8 +101,28 @@ public class BluetoothLETests : IDisposable {
     }
 
     [Fact]
+    public void Scan_RefusedStart_LeavesNoTimerBehind() {
+        ble.TargetLocalName = "Nobody";
+        ble.AdvertiseWatchTimeout = 1;
+        Assert.True(ble.StartScan());
+        Assert.False(ble.StartScan());
+        ble.StopScan();
+        ble.AdvertiseWatchTimeout = 30;
+        Assert.Null(Raised<EventArgs>(h => ble.ScanTimedout += h, () => ble.StartScan(), 3000));
+        Assert.Equal(1, ble.ScanStatus);
+    }
+
+    [Fact]
     public void Connect_AutoConfig_RaisesConnected() {
         Connect();
+        Assert.True(ble.IsConnected);
+        Assert.Equal(BleErrors.ALREDY_OPEN, Error(ble.Connect));
+    }
+
+    [Fact]
+    public void Connect_WithoutConnectedSubscriber_IsConnected() {
+        Found();
+        ble.Connect();
         Assert.True(ble.IsConnected);
         Assert.Equal(BleErrors.ALREDY_OPEN, Error(ble.Connect));
     }
@@ -171,11 +191,14 @@ public class BluetoothLETests : IDisposable {
     }
 
     [Fact]
-    public void Disconnect_AllowsConnectAgain() {
+    public void Disconnect_StopsScan_AndAllowsConnectAndScanAgain() {
+        ble.TargetLocalName = null;
         Connect();
         ble.Disconnect();
         Assert.False(ble.IsConnected);
+        Assert.Equal(-1, ble.ScanStatus);
         Assert.NotNull(Raised<EventArgs>(h => ble.Connected += h, ble.Connect));
+        Assert.True(ble.StartScan());
     }
 
     [Fact]
