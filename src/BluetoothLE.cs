@@ -306,10 +306,8 @@ namespace BluesWinFormLib
                         result = await device.GetGattServicesForUuidAsync(primary_service_uuid);
                     else
                         result = await device.GetGattServicesAsync();
-                    if (result.Status == GattCommunicationStatus.Success) {
-                        // This assumes a successful result holds at least one service; if it is
-                        // empty, indexing throws and the catch below reports BLE_ANALYZE instead
-                        // of FoundDevice.
+                    // A device without the requested service is reported as GET_PRIMARY_SERVICE.
+                    if (result.Status == GattCommunicationStatus.Success && result.Services.Count > 0) {
                         Service = result.Services[0];
                         // The whole list is kept for auto config, while Service (the first entry)
                         // is the only one that manual config and dumpDevice look at.
@@ -351,6 +349,10 @@ namespace BluesWinFormLib
             writeCharacteristic = null;
             for (int s = 0; s < Services.Count; s++) {
                 var result = await Services[s].GetCharacteristicsAsync();
+                // A service that refuses the query (access denied, say) holds no characteristics
+                // and is passed over.
+                if (result.Status != GattCommunicationStatus.Success)
+                    continue;
                 for (int i = 0; i < result.Characteristics.Count; i++) {
                     GattCharacteristic c = result.Characteristics[i];
                     if (c.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify)) {
@@ -536,14 +538,16 @@ namespace BluesWinFormLib
         }
 
         /// <summary>
-        /// Only the first service is disposed; Services and the characteristic fields are not
-        /// cleared, so Connect can be called again.
+        /// Only the first service is disposed, and Service and Services are cleared with it, so
+        /// Connect reports NO_SERVICE until a new scan finds the device again.
         /// </summary>
         public void Disconnect() {
             try {
                 StopScan();
                 if (Service != null)
                     Service.Dispose();
+                Service = null;
+                Services = null;
             } catch (Exception e) {
                 raiseError(BleErrors.DISCONNECT_FAIL, e.Message);
             }

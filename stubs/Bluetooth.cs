@@ -46,11 +46,18 @@ namespace Windows.Devices.Bluetooth {
         }
 
         public Task<GattDeviceServicesResult> GetGattServicesAsync() {
-            return Task.FromResult(new GattDeviceServicesResult(services.ToList()));
+            return Open(services);
         }
 
         public Task<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid) {
-            return Task.FromResult(new GattDeviceServicesResult(services.Where(s => s.Uuid == serviceUuid).ToList()));
+            return Open(services.Where(s => s.Uuid == serviceUuid));
+        }
+
+        /// <summary>The services handed out are open, even those closed before.</summary>
+        private static Task<GattDeviceServicesResult> Open(IEnumerable<GattDeviceService> found) {
+            var list = found.ToList();
+            list.ForEach(s => s.Closed = false);
+            return Task.FromResult(new GattDeviceServicesResult(list));
         }
 
         /// <summary>The services handed out stay usable, as they do on Windows.</summary>

@@ -11,7 +11,8 @@ using Windows.Storage.Streams;
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
     public enum GattCommunicationStatus {
-        Success = 0
+        Success = 0,
+        AccessDenied = 3
     }
 
     [Flags]
@@ -41,11 +42,13 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
     }
 
     public class GattCharacteristicsResult {
-        internal GattCharacteristicsResult(IReadOnlyList<GattCharacteristic> characteristics) {
-            Characteristics = characteristics;
+        /// <summary>A failed query holds no characteristics.</summary>
+        internal GattCharacteristicsResult(GattCommunicationStatus status, IReadOnlyList<GattCharacteristic> characteristics) {
+            Status = status;
+            Characteristics = status == GattCommunicationStatus.Success ? characteristics : null;
         }
 
-        public GattCommunicationStatus Status { get; private set; } = GattCommunicationStatus.Success;
+        public GattCommunicationStatus Status { get; private set; }
         public IReadOnlyList<GattCharacteristic> Characteristics { get; private set; }
     }
 
@@ -67,21 +70,29 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile {
 
         public Guid Uuid { get; private set; }
         public BluetoothLEDevice Device { get; internal set; }
+        /// <summary>What a characteristic query answers; a device that refuses it answers AccessDenied, say.</summary>
+        public GattCommunicationStatus CharacteristicsStatus { get; set; } = GattCommunicationStatus.Success;
+        /// <summary>Set by Dispose; the device opens the service again when it hands it out anew.</summary>
+        internal bool Closed { get; set; }
 
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync() {
-            return Task.FromResult(new GattCharacteristicsResult(GetAllCharacteristics()));
+            return Task.FromResult(new GattCharacteristicsResult(CharacteristicsStatus, GetAllCharacteristics()));
         }
 
         public Task<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid characteristicUuid) {
-            return Task.FromResult(new GattCharacteristicsResult(characteristics.Where(c => c.Uuid == characteristicUuid).ToList()));
+            return Task.FromResult(new GattCharacteristicsResult(CharacteristicsStatus, GetAllCharacteristics().Where(c => c.Uuid == characteristicUuid).ToList()));
         }
 
         public IReadOnlyList<GattCharacteristic> GetAllCharacteristics() {
+            if (Closed) {
+                throw new ObjectDisposedException(GetType().Name);
+            }
             return characteristics.ToList();
         }
 
-        /// <summary>Releasing the service ends the client's notify and indicate subscriptions.</summary>
+        /// <summary>Releasing the service closes it and ends the client's notify and indicate subscriptions.</summary>
         public void Dispose() {
+            Closed = true;
             foreach (var c in characteristics) {
                 c.ClientConfiguration = null;
             }

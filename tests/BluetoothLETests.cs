@@ -113,6 +113,10 @@ public class BluetoothLETests : IDisposable {
 
     [Fact]
     public void Connect_AutoConfig_RaisesConnected() {
+        // A service that refuses its characteristics is passed over.
+        var locked = new GattDeviceService(Guid.NewGuid()) { CharacteristicsStatus = GattCommunicationStatus.AccessDenied };
+        BluetoothLEDevice.InRange.Add(new BluetoothLEDevice(4, "Locked", -60, locked, new GattDeviceService(Guid.NewGuid(), write)));
+        ble.TargetLocalName = "Locked";
         Connect();
         Assert.True(ble.IsConnected);
         Assert.Equal(BleErrors.ALREDY_OPEN, Error(ble.Connect));
@@ -190,14 +194,14 @@ public class BluetoothLETests : IDisposable {
     }
 
     [Fact]
-    public void Disconnect_StopsScan_AndAllowsConnectAndScanAgain() {
+    public void Disconnect_StopsScan_AndReleasesServiceUntilScannedAgain() {
         ble.TargetLocalName = null;
         Connect();
         ble.Disconnect();
         Assert.False(ble.IsConnected);
         Assert.Equal(-1, ble.ScanStatus);
-        Assert.NotNull(Raised<EventArgs>(h => ble.Connected += h, ble.Connect));
-        Assert.True(ble.StartScan());
+        Assert.Equal(BleErrors.NO_SERVICE, Error(ble.Connect));
+        Connect();
     }
 
     [Fact]
