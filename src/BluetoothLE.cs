@@ -174,7 +174,7 @@ namespace BluesWinFormLib
         private Guid notify_uuid;
         private Guid read_uuid;
         private Guid write_uuid;
-        private Guid zero_uuid = new Guid("00000000-0000-0000-0000-000000000000");
+        private Guid zero_uuid = Guid.Empty;
 
         private GattCharacteristic indicateCharacteristic;
         private GattCharacteristic writeCharacteristic;
@@ -271,8 +271,7 @@ namespace BluesWinFormLib
         /// </summary>
         private async void processAdvertiseEvent(BluetoothLEAdvertisementReceivedEventArgs args) {
             try {
-                var addr = args.BluetoothAddress;
-                var addrVal = addr.ToString();
+                var addrVal = args.BluetoothAddress.ToString();
 
                 var localName = args.Advertisement.LocalName;
                 var rssi = args.RawSignalStrengthInDBm;
@@ -315,7 +314,7 @@ namespace BluesWinFormLib
                         writeLog(string.Format("service count = {0}", result.Services.Count));
 
                         AdveriseEventArgs ae = new AdveriseEventArgs();
-                        ae.deviceName = args.Advertisement.LocalName.ToString();
+                        ae.deviceName = localName;
                         ae.rssi = rssi;
                         EventHandler<AdveriseEventArgs> handler = FoundDevice;
                         if (handler != null) {
@@ -732,11 +731,11 @@ namespace BluesWinFormLib
         private void writeLog(string s) {
             if (_logPath != null) {
                 try {
-                    string x = getTimeStamp() + " " + s + "\r\n";
+                    string line = getTimeStamp() + " " + s + "\r\n";
                     // Shift_JIS encoding needs the encoding to be available on the running
                     // framework; if GetEncoding throws, the line is silently lost.
                     var sw = new StreamWriter(_logPath, true, Encoding.GetEncoding("shift_jis"));
-                    sw.Write(x);
+                    sw.Write(line);
                     sw.Close();
                 } catch (Exception) { }
             }
